@@ -1,0 +1,26 @@
+using System.Windows.Forms;
+
+namespace GmailerXP
+{
+  public class Log
+  {
+    RichTextBox rtb;
+
+    public Log(RichTextBox rtb)
+    {
+      this.rtb = rtb;
+    }
+
+    public void Write(string blah)
+    {
+      // Text is appended to what the box already holds; nothing is cleared.
+      rtb.AppendText(blah);
+    }
+
+    public void WriteLine(string blah)
+    {
+      // The line ends with a bare "\n", not Environment.NewLine.
+      rtb.AppendText(blah + "\n");
+    }
+  }
+}
