@@ -270,6 +270,8 @@ namespace GmailerXP
 				new Regex(@"D\((?<dataItem>\[.+\])\)",
 				RegexOptions.CultureInvariant|RegexOptions.IgnoreCase|RegexOptions.Multiline);
 
+			// The k-th "mb" body of the answer belongs to the k-th message asked for in msgs.
+			int bodyIndex = 0;
 			for(Match dataMatch = messageRegex.Match(requestPage); dataMatch.Success;
 				dataMatch = dataMatch.NextMatch())
 			{
@@ -282,7 +284,7 @@ namespace GmailerXP
 				{
 					case "mb":
 					{
-						((GmailThread)((ArrayList)convo.Messages)[0]).BodyHtml += dataItem[1].ToString();
+						((GmailThread)((ArrayList)convo.Messages)[bodyIndex++]).BodyHtml = dataItem[1].ToString();
 					}
 						break;
 				}
