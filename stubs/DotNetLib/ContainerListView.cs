@@ -66,14 +66,14 @@ namespace DotNetLib.Windows.Forms
 			}
 		}
 
-		// The node shows the non-empty subitems, in column order.
+		// The node shows the non-empty subitems, in column order, on one line.
 		internal void Show()
 		{
 			string text = "";
 			foreach(ContainerListViewSubItem subItem in subItems)
 				if(subItem.Text != "")
 					text = text + (text == "" ? "" : " | ") + subItem.Text;
-			owner.Text = text;
+			owner.Text = text.Replace("\n", " ");
 		}
 	}
 
