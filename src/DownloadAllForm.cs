@@ -113,7 +113,7 @@ namespace GmailerXP
 
 		private System.ComponentModel.Container components = null;
 
-		public const string GMAIL_HOST_URL = "http://gmail.google.com";
+		public const string GMAIL_HOST_URL = "https://gmail.google.com";
 
 		private Button cancelButt;
 		private Label label1;
@@ -148,6 +148,19 @@ namespace GmailerXP
 			this.parentForm = parentForm;
 		}
 
+		private delegate void SetPropertyHandler(Control control, string name, object value);
+		private delegate void SaveConvoHandler(GmailConversation convo);
+
+		// The download runs on its own thread, but the controls of this window and the main window
+		// may only be changed on the thread that owns them: this sets a property there.
+		private void SetProperty(Control control, string name, object value)
+		{
+			if(control.InvokeRequired)
+				control.Invoke(new SetPropertyHandler(SetProperty), new object[] {control, name, value});
+			else
+				control.GetType().GetProperty(name).SetValue(control, value, null);
+		}
+
 		public void DownloadAllMessages()
 		{
 			Debug.WriteLine("\nDownloadAllMessages() Was Started!");
@@ -170,13 +183,13 @@ namespace GmailerXP
 
 			int messageCount = this.GetMessageCount();
 			string requestPage = "";
-			progressBar1.Maximum = messageCount;
-			progressBar1.Minimum = 0;
-			progressBar1.Show();
+			SetProperty(progressBar1, "Maximum", messageCount);
+			SetProperty(progressBar1, "Minimum", 0);
+			SetProperty(progressBar1, "Visible", true);
 
-			label1.Text = "Getting Conversations...";
-			label2.Text = "(" + progressBar1.Value + " of about " + progressBar1.Maximum + ")";
-			label2.Show();
+			SetProperty(label1, "Text", "Getting Conversations...");
+			SetProperty(label2, "Text", "(" + progressBar1.Value + " of about " + progressBar1.Maximum + ")");
+			SetProperty(label2, "Visible", true);
 			Debug.WriteLine("217");
 			// The start offset advances by 21 per page request and stops once it reaches the count
 			// from GetMessageCount.
@@ -184,7 +197,7 @@ namespace GmailerXP
 			{
 				parentForm.gmail.SetSession(workingSession);
 
-				Uri downloadMessages = new Uri("http://gmail.google.com/gmail?view=tl&search=query&q=is%3Aall&start=" + start + "&zx=" + parentForm.gmail.MakeUniqueUrl());
+				Uri downloadMessages = new Uri("https://gmail.google.com/gmail?view=tl&search=query&q=is%3Aall&start=" + start + "&zx=" + parentForm.gmail.MakeUniqueUrl());
 				requestPage = parentForm.gmail.MakeWebRequest(downloadMessages, "GET", null, null, true);
 			
 				requestPage = requestPage.Replace("\n", "");
@@ -218,8 +231,10 @@ namespace GmailerXP
 								// label list.
 								this.GetConversation((string) threadItem[0], (ArrayList) threadItem[8]);
 								
-								progressBar1.Value += 1;
-								label2.Text = "(" + progressBar1.Value + " of about " + progressBar1.Maximum + ")";
+								// The count is approximate: the bar grows when the pages list more.
+								SetProperty(progressBar1, "Maximum", Math.Max(progressBar1.Maximum, progressBar1.Value + 1));
+								SetProperty(progressBar1, "Value", progressBar1.Value + 1);
+								SetProperty(label2, "Text", "(" + progressBar1.Value + " of about " + progressBar1.Maximum + ")");
 							}
 						}
 							break;
@@ -228,11 +243,11 @@ namespace GmailerXP
 			}
 
 			//validate the progress bar counter for the message count.
-			progressBar1.Maximum = progressBar1.Value;
-			progressBar1.Value = progressBar1.Maximum;
-			label1.Text = "Finished!";
-			label2.Text = "(" + progressBar1.Value + " of " + progressBar1.Maximum + ") Done!";
-			cancelButt.Text = "Close";
+			SetProperty(progressBar1, "Maximum", progressBar1.Value);
+			SetProperty(progressBar1, "Value", progressBar1.Maximum);
+			SetProperty(label1, "Text", "Finished!");
+			SetProperty(label2, "Text", "(" + progressBar1.Value + " of " + progressBar1.Maximum + ") Done!");
+			SetProperty(cancelButt, "Text", "Close");
 		}
 		
 		public GmailConversation GetMessageBodies(GmailConversation convo)
@@ -246,7 +261,7 @@ namespace GmailerXP
 
 			// Requires at least one message in convo.Messages; GetConversation calls this only
 			// when Count > 0.
-			string convoUrl = "http://gmail.google.com/gmail?view=cv&th=" + ((GmailThread)((ArrayList)convo.Messages)[0]).ThreadID + "&search=all&msgs=";
+			string convoUrl = "https://gmail.google.com/gmail?view=cv&th=" + ((GmailThread)((ArrayList)convo.Messages)[0]).ThreadID + "&search=all&msgs=";
 
 			foreach(GmailThread message in convo.Messages)
 			{
@@ -284,7 +299,7 @@ namespace GmailerXP
 				{
 					case "mb":
 					{
-						((GmailThread)((ArrayList)convo.Messages)[bodyIndex++]).BodyHtml = dataItem[1].ToString();
+						((GmailThread)((ArrayList)convo.Messages)[bodyIndex++]).BodyHtml += dataItem[1].ToString();
 					}
 						break;
 				}
@@ -299,7 +314,7 @@ namespace GmailerXP
 
 			string requestPage = "";
 
-			string messageUrl = "http://gmail.google.com/gmail?view=cv&search=all&th=" + message.ThreadID + "&zx=" + parentForm.gmail.MakeUniqueUrl();
+			string messageUrl = "https://gmail.google.com/gmail?view=cv&search=all&th=" + message.ThreadID + "&zx=" + parentForm.gmail.MakeUniqueUrl();
 
 			Uri downloadMessage = new Uri(messageUrl);
 			requestPage = parentForm.gmail.MakeWebRequest(downloadMessage, "GET", null, null, false);
@@ -347,7 +362,7 @@ namespace GmailerXP
 
 			string requestPage = "";
 
-			string convoUrl = "http://gmail.google.com/gmail?view=cv&search=all&th=" + convoId + "&zx=" + parentForm.gmail.MakeUniqueUrl();
+			string convoUrl = "https://gmail.google.com/gmail?view=cv&search=all&th=" + convoId + "&zx=" + parentForm.gmail.MakeUniqueUrl();
 
 			Uri downloadConvo = new Uri(convoUrl);
 			requestPage = parentForm.gmail.MakeWebRequest(downloadConvo, "GET", null, null, false);
@@ -392,7 +407,7 @@ namespace GmailerXP
 							subjectHeaderString = dataItem[14].ToString().Substring(0, 31) + "...";
 						else
 							subjectHeaderString = dataItem[14].ToString();
-						currentConvoLabel.Text = "Current Convo: \"" + subjectHeaderString + "\"";
+						SetProperty(currentConvoLabel, "Text", "Current Convo: \"" + subjectHeaderString + "\"");
 						
 						Debug.WriteLine("Account: " + workingSession.Username + "Added " + dataItem[14].ToString() + " To The returnList.");
 						Debug.WriteLine("Added the thread " + dataItem[2].ToString() + " to the conversation thread list.");
@@ -402,10 +417,10 @@ namespace GmailerXP
 			}
 
 			//set the vales for the progressbar...
-			progressBar2.Maximum = convo.Messages.Count;
-			progressBar2.Minimum = 0;
-			progressBar2.Value = 0;
-			currentConvoInfoLabel.Text = "(" + progressBar2.Value + " of " + progressBar2.Maximum + " Individual Messages )";
+			SetProperty(progressBar2, "Maximum", convo.Messages.Count);
+			SetProperty(progressBar2, "Minimum", 0);
+			SetProperty(progressBar2, "Value", 0);
+			SetProperty(currentConvoInfoLabel, "Text", "(" + progressBar2.Value + " of " + progressBar2.Maximum + " Individual Messages )");
 
 			//Get Individuals...
 			FileInfo ExistingConvoReasponseFile		=	new FileInfo(MainForm.GmailerXPPath+"\\Mail\\" + convo.ConvoID + ".gml");
@@ -428,16 +443,16 @@ namespace GmailerXP
 						
 						convo.Messages[y] = messageThread;
 
-						convo = this.GetMessageBodies(convo);
-
 						// Keeps Value from passing Maximum, which would throw.
 						if(progressBar2.Value+1 <= progressBar2.Maximum)
 						{
-							progressBar2.Value += 1;
-							currentConvoInfoLabel.Text = "(" + progressBar2.Value + " of " + progressBar2.Maximum + " Individual Messages )";
+							SetProperty(progressBar2, "Value", progressBar2.Value + 1);
+							SetProperty(currentConvoInfoLabel, "Text", "(" + progressBar2.Value + " of " + progressBar2.Maximum + " Individual Messages )");
 						}
 						
 					}
+					// One request brings the bodies of all the conversation's messages.
+					convo = this.GetMessageBodies(convo);
 					SaveConvo(convo);
 				}
 			}
@@ -445,6 +460,14 @@ namespace GmailerXP
 		
 		public void SaveConvo(GmailConversation convo)
 		{
+			// Runs on the thread of the windows, which also handles Cancel and Close, so the worker
+			// is never stopped with a file half written or the lists still disabled.
+			if(parentForm.containerListView1.InvokeRequired)
+			{
+				parentForm.containerListView1.Invoke(new SaveConvoHandler(SaveConvo), new object[] {convo});
+				return;
+			}
+
 			string categories = "";
 			//check for data dir...
 			if(!Directory.Exists(MainForm.GmailerXPPath+"\\Mail\\"))
@@ -527,7 +550,7 @@ namespace GmailerXP
 					
 					//add to database...
 					parentForm.listData.Rows.Add(new Object[] {thread.ThreadID, thread.AuthorsHtml,thread.DateHtml,thread.SubjectHtml,thread.SnippetHtml,thread.BodyHtml,categories,thread.IsStarred.ToString(),false});
-					for(int mIndex = 0; mIndex <= parentForm.listData.Rows.Count; mIndex++)
+					for(int mIndex = parentForm.messageListBox.Items.Count; mIndex <= parentForm.listData.Rows.Count; mIndex++)
 					{
 						// This check stops the list box from holding more entries than listData
 						// has rows.
@@ -572,10 +595,10 @@ namespace GmailerXP
 
 			//gets all messages...
 
-			Uri downloadMessageCount = new Uri("http://gmail.google.com/gmail?view=tl&search=query&q=is%3Aall&start=0&zx=" + parentForm.gmail.MakeUniqueUrl());
+			Uri downloadMessageCount = new Uri("https://gmail.google.com/gmail?view=tl&search=query&q=is%3Aall&start=0&zx=" + parentForm.gmail.MakeUniqueUrl());
 
 			string requestPage = parentForm.gmail.MakeWebRequest(downloadMessageCount, "GET",
-				"Referer: http://gmail.google.com/gmail?view=tl&search=query&start=0&q=is%3Aall&tlt=fd44c8cfc2&fp="+workingSession.Fingerprint+"&zx="+parentForm.gmail.MakeUniqueUrl()+"&init=1&zx="+parentForm.gmail.MakeUniqueUrl(),
+				"Referer: https://gmail.google.com/gmail?view=tl&search=query&start=0&q=is%3Aall&tlt=fd44c8cfc2&fp="+workingSession.Fingerprint+"&zx="+parentForm.gmail.MakeUniqueUrl()+"&init=1&zx="+parentForm.gmail.MakeUniqueUrl(),
 				null, true);
 			requestPage = requestPage.Replace("\n", "");
 			requestPage = requestPage.Replace("D([", "\nD([");

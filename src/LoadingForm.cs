@@ -25,12 +25,13 @@ namespace GmailerXP
 
     public MainForm parentForm;
     
-    public LoadingForm()
+    public LoadingForm(MainForm parentForm)
     {
       //
       // Required for Windows Form Designer support
       //
       InitializeComponent();
+      this.parentForm = parentForm;
       
       // The load thread is started only when the Mail folder exists and holds at least one file;
       // otherwise LoadSavedThread stays null.
@@ -122,6 +123,14 @@ namespace GmailerXP
 
     public void LoadAllSavedMessages()
     {
+      // The thread hands the work to the main window's thread, which owns the lists that this fills
+      // and the splash.
+      if(parentForm.containerListView1.InvokeRequired)
+      {
+        parentForm.containerListView1.Invoke(new ThreadStart(LoadAllSavedMessages));
+        return;
+      }
+
       DirectoryInfo TheFolder = new DirectoryInfo(MainForm.GmailerXPPath + @"\Mail\");
     
       if(TheFolder.Exists)
@@ -206,7 +215,7 @@ namespace GmailerXP
                     // listData; the two trailing false values fill its last two columns.
                     rows.Add(threadID, from, date, subjectTag, snippet2, mBody, labels, false, false);
 
-                    for(int k = 0; k <= parentForm.listData.Rows.Count; k++)
+                    for(int k = parentForm.messageListBox.Items.Count; k <= parentForm.listData.Rows.Count; k++)
                     {
                       if(parentForm.messageListBox.Items.Count+1 <= parentForm.listData.Rows.Count)
                       {

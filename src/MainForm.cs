@@ -220,8 +220,7 @@ namespace GmailerXP
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			// The splash's own thread loads the saved conversations and closes it.
-			loadingForm = new LoadingForm();
-			loadingForm.parentForm = this;
+			loadingForm = new LoadingForm(this);
 			if(loadingForm.LoadSavedThread != null)
 				loadingForm.Show();
 		}

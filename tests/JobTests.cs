@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.IO;
 using System.Threading;
@@ -19,6 +20,8 @@ namespace Tests
 		// "alice" holds 22 conversations (two pages of the thread list); c0 has two messages.
 		static JobTests()
 		{
+			// Controls changed from another thread than their own throw.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			string mailbox = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
 			XmlWriter writer = XmlWriter.Create(mailbox);
 			writer.WriteStartElement("mailbox");
@@ -77,7 +80,8 @@ namespace Tests
 		{
 			DownloadAllForm download = new DownloadAllForm(form);
 			download.Show();
-			download.MyThread.Join();
+			while(download.MyThread.IsAlive)
+				Application.DoEvents();
 			Assert.Equal("Finished!", download.Controls["label1"].Text);
 			download.Close();
 			Assert.True(form.refreshTimer.Enabled);
@@ -101,7 +105,8 @@ namespace Tests
 
 			MainForm form = new MainForm();
 			form.Show();
-			form.loadingForm.LoadSavedThread.Join();
+			while(form.loadingForm.LoadSavedThread.IsAlive)
+				Application.DoEvents();
 
 			Assert.Equal(2, form.containerListView1.Nodes.Count);
 			foreach(ContainerListViewItem row in form.containerListView1.Nodes)
@@ -121,6 +126,7 @@ namespace Tests
 			Assert.Equal(new object[] {"m2", "Ann", "Tue", "Re: Lunch", "Yes", "Yes, at noon.", "Inbox, Starred", "False", false},
 				form.listData.Select("threadID = 'm2'")[0].ItemArray);
 			Assert.Equal("Total Messages: 3", form.totalMessagesPanel.Text);
+			Assert.Equal(new object[] {0, 1, 2}, new ArrayList(form.messageListBox.Items).ToArray());
 			Application.DoEvents();
 			Assert.True(form.loadingForm.IsDisposed);
 			form.Close();
@@ -166,6 +172,7 @@ namespace Tests
 			}
 			Assert.Equal(23, form.listData.Rows.Count);
 			Assert.Equal("Total Messages: 23", form.totalMessagesPanel.Text);
+			Assert.Equal(22, form.messageListBox.Items[22]);
 			Assert.Equal(22, form.containerListView1.Nodes.Count);
 
 			// A second run finds every conversation saved: no file is written and no row added.
