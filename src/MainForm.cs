@@ -219,7 +219,8 @@ namespace GmailerXP
 
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
-			// The splash's own thread loads the saved conversations and closes it.
+			// The splash's thread has the saved conversations loaded into this window, then the
+			// splash closed.
 			loadingForm = new LoadingForm(this);
 			if(loadingForm.LoadSavedThread != null)
 				loadingForm.Show();
