@@ -11,16 +11,16 @@ namespace GmailerXP
       this.rtb = rtb;
     }
 
-    public void Write(string blah)
+    public void Write(string text)
     {
       // Text is appended to what the box already holds; nothing is cleared.
-      rtb.AppendText(blah);
+      rtb.AppendText(text);
     }
 
-    public void WriteLine(string blah)
+    public void WriteLine(string text)
     {
       // The line ends with a bare "\n", not Environment.NewLine.
-      rtb.AppendText(blah + "\n");
+      rtb.AppendText(text + "\n");
     }
   }
 }
