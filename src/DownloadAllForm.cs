@@ -107,7 +107,7 @@ namespace GmailerXP
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
 			this.Text = "Downloading All Messages...";
 			this.Load += new System.EventHandler(this.DownloadAllForm_Load);
-			this.Closed += new System.EventHandler(this.DownloadAllForm_Closing);
+			this.Closed += new System.EventHandler(this.DownloadAllForm_Closed);
 			this.ResumeLayout(false);
 		}
 
@@ -168,7 +168,7 @@ namespace GmailerXP
 			ArrayList returnList = new ArrayList();
 
 			// The main form's refresh timer stays stopped while this window is open;
-			// DownloadAllForm_Closing restarts it.
+			// DownloadAllForm_Closed restarts it.
 			parentForm.refreshTimer.Stop();
 
 			// If several accounts match, the last one wins; if none matches, workingSession stays
@@ -641,7 +641,7 @@ namespace GmailerXP
 			MyThread.Start();
 		}
 
-		private void DownloadAllForm_Closing(object sender, System.EventArgs e)
+		private void DownloadAllForm_Closed(object sender, System.EventArgs e)
 		{
 			parentForm.refreshTimer.Start();
 
