@@ -165,8 +165,6 @@ namespace GmailerXP
 		{
 			Debug.WriteLine("\nDownloadAllMessages() Was Started!");
 
-			ArrayList returnList = new ArrayList();
-
 			// The main form's refresh timer stays stopped while this window is open;
 			// DownloadAllForm_Closed restarts it.
 			parentForm.refreshTimer.Stop();
@@ -255,13 +253,11 @@ namespace GmailerXP
 			parentForm.gmail.SetSession(workingSession);
 			Debug.WriteLine("GetMessageBodies("+convo.ConvoID+")");
 
-			ArrayList returnMessages = new ArrayList();
-
 			string requestPage = "";
 
 			// Requires at least one message in convo.Messages; GetConversation calls this only
 			// when Count > 0.
-			string convoUrl = "https://gmail.google.com/gmail?view=cv&th=" + ((GmailThread)((ArrayList)convo.Messages)[0]).ThreadID + "&search=all&msgs=";
+			string convoUrl = "https://gmail.google.com/gmail?view=cv&th=" + ((GmailThread)convo.Messages[0]).ThreadID + "&search=all&msgs=";
 
 			foreach(GmailThread message in convo.Messages)
 			{
@@ -299,7 +295,7 @@ namespace GmailerXP
 				{
 					case "mb":
 					{
-						((GmailThread)((ArrayList)convo.Messages)[bodyIndex++]).BodyHtml += dataItem[1].ToString();
+						((GmailThread)convo.Messages[bodyIndex++]).BodyHtml += dataItem[1].ToString();
 					}
 						break;
 				}
@@ -393,7 +389,6 @@ namespace GmailerXP
 
 						convo.Labels = categories;
 
-						threadItem.Categories = new ArrayList();
 						threadItem.Categories = categories;
 
 						threadItem.ConvoID = convo.ConvoID;
@@ -436,10 +431,8 @@ namespace GmailerXP
 				{
 					for(int y = 0; y < convo.Messages.Count; y++)
 					{
-						GmailThread messageThread = new GmailThread();
-
-						messageThread = (GmailThread)convo.Messages[y];
-						messageThread = (GmailThread)GetMessage(messageThread);
+						GmailThread messageThread = (GmailThread)convo.Messages[y];
+						messageThread = GetMessage(messageThread);
 						
 						convo.Messages[y] = messageThread;
 
@@ -535,8 +528,6 @@ namespace GmailerXP
 					string authors	= thread.AuthorsHtml;
 					string subject	= thread.SubjectHtml;
 					string labels	= categories;
-					string snippet	= thread.SnippetHtml;
-					string id		= thread.ThreadID;
 					string body		= thread.BodyHtml;
 
 					childLVI = parentLVI.Items.Add("");
