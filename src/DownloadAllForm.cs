@@ -171,9 +171,9 @@ namespace GmailerXP
 
 			// If several accounts match, the last one wins; if none matches, workingSession stays
 			// null.
-			foreach(GmailSession go in parentForm.accounts)
-				if(go.Username == parentForm.sessionListCB.SelectedItem.ToString())
-					workingSession = go;
+			foreach(GmailSession session in parentForm.accounts)
+				if(session.Username == parentForm.sessionListCB.SelectedItem.ToString())
+					workingSession = session;
 
 			// Every request method sets the session on the shared gmail object itself, so each one
 			// also works when called on its own.
@@ -418,10 +418,10 @@ namespace GmailerXP
 			SetProperty(currentConvoInfoLabel, "Text", "(" + progressBar2.Value + " of " + progressBar2.Maximum + " Individual Messages )");
 
 			//Get Individuals...
-			FileInfo ExistingConvoReasponseFile		=	new FileInfo(MainForm.GmailerXPPath+"\\Mail\\" + convo.ConvoID + ".gml");
+			FileInfo existingConvoFile		=	new FileInfo(MainForm.GmailerXPPath+"\\Mail\\" + convo.ConvoID + ".gml");
 			// A conversation already saved as a .gml file is neither downloaded again nor added to
 			// the main window a second time.
-			if(!ExistingConvoReasponseFile.Exists)
+			if(!existingConvoFile.Exists)
 			{
 				Debug.WriteLine("The Conversation Has " + convo.Messages.Count+" Messages In It.");
 

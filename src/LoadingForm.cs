@@ -187,7 +187,7 @@ namespace GmailerXP
                     string from = rdr.GetAttribute("from");
                     string subjectTag = rdr.GetAttribute("subject");
                     string labels = rdr.GetAttribute("labels");
-                    string snippet2 = rdr.GetAttribute("snippet");
+                    string snippet = rdr.GetAttribute("snippet");
                     string threadID = rdr.GetAttribute("threadID");
                     string mBody = rdr.GetAttribute("body");
                     
@@ -213,7 +213,7 @@ namespace GmailerXP
                     DataRowCollection rows = parentForm.listData.Rows;
                     // Values are given by position, so this order must match the column order of
                     // listData; the two trailing false values fill its last two columns.
-                    rows.Add(threadID, from, date, subjectTag, snippet2, mBody, labels, false, false);
+                    rows.Add(threadID, from, date, subjectTag, snippet, mBody, labels, false, false);
 
                     for(int k = parentForm.messageListBox.Items.Count; k <= parentForm.listData.Rows.Count; k++)
                     {
